@@ -1,0 +1,35 @@
+using System.Security.Cryptography;
+using System.Text;
+using Oblatix.ManicTime.Server.ProductivityAndCategories.AutomaticCategoryAssignment.WebCat.ApiKeyProvider;
+using Microsoft.Extensions.DependencyInjection;
+
+/// <summary>
+/// Derives the key from licence data: null when there is no status or the licence has expired.
+/// </summary>
+internal class HashedWebCatApiKeyProvider : IWebCatApiKeyProvider
+{
+    private readonly LicenseStatusProvider  _licenseStatusProvider;
+    private readonly DocumentVersionTracker _documentVersionTracker;
+    private readonly HashAlgorithm          _md5 = MD5.Create();
+
+    public HashedWebCatApiKeyProvider(IServiceProvider services)
+    {
+        _licenseStatusProvider  = services.GetRequiredService<LicenseStatusProvider>();
+        _documentVersionTracker = services.GetRequiredService<DocumentVersionTracker>();
+    }
+
+    public async Task<string?> GetApiKeyAsync()
+    {
+        var licenseInfo = _licenseStatusProvider.GetStatus();
+        if (licenseInfo == null || licenseInfo.Status.IsExpired)
+            return null;
+
+        // A licence with the default type has no key to hash, so the model-data version is used
+        // instead.
+        if (licenseInfo.License.Type == default)
+            return await _documentVersionTracker.GetVersionAsync();
+
+        // Base64 of the 16-byte MD5 digest of the UTF-8 licence key, giving a 24-character string.
+        return Convert.ToBase64String(_md5.ComputeHash(Encoding.UTF8.GetBytes(licenseInfo.License.Key)));
+    }
+}

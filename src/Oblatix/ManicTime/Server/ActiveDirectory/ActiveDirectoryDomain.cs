@@ -1,0 +1,11 @@
+#region using
+
+#endregion
+
+namespace Oblatix.ManicTime.Server.ActiveDirectory
+{
+    /// <summary>
+    /// Holds only the domain name.
+    /// </summary>
+    public record ActiveDirectoryDomain(string Name);
+}
