@@ -19,9 +19,9 @@ internal class LicenseSettingsUpdater
     {
         // Only keys of this kind are checked against the license data; a null result rejects the
         // key before anything is written.
-        if (request.Kind == DayConnectionNodeType.CurrentNodeOfTeamMate)
+        if (request.Kind == LicenseKeyKind.LicenseKey)
         {
-            var filter = _licenseDataProvider.__n71394a12a41de5bfdcc1a7e6(request.First, request.Second);
+            var filter = _licenseDataProvider.GetLicenseData(request.First, request.Second);
             if (filter == null)
             {
                 throw new InvalidOperationException(ResourceStrings.ywo(22038));
@@ -32,7 +32,7 @@ internal class LicenseSettingsUpdater
         licensingDto.License = request.Format();
         // The DTO is prepared before the global-scope updater is opened, so a failure here leaves
         // the stored settings untouched.
-        DeploymentFileHelper.yon(licensingDto);
+        DeploymentFileHelper.AssertNotNull(licensingDto);
 
         // Disposing the updater without reaching CommitAsync discards the change, so an exception
         // anywhere below persists nothing.

@@ -37,7 +37,7 @@ class LicenseStatusProvider
 
         // First and Second come back from Parse already trimmed, and an unknown key gives a null
         // state, which becomes a null result.
-        var state = _licenseDataProvider.ResolveState(licenseKey.First, licenseKey.Second);
+        var state = _licenseDataProvider.GetLicenseData(licenseKey.First, licenseKey.Second);
         if (state == null)
             return null;
         return new(licenseKey, state);

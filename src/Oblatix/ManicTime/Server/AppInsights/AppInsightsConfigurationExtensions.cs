@@ -42,9 +42,9 @@ namespace Oblatix.ManicTime.Server.AppInsights
                         settings.ExcludedMinSeverityLevel));
                 }
 
-                // ExcludedTypes is passed to UseSampling as one semicolon- or comma-separated
-                // list. For example, ["Event","Exception"] becomes "Event,Exception".
-                string? excludedTypes = settings.ExcludedTypes == null ? null : string.Join(",", settings.ExcludedTypes);
+                // ExcludedTypes is passed to UseSampling as one semicolon-separated list, the only
+                // separator it splits on. For example, ["Event","Exception"] becomes "Event;Exception".
+                string? excludedTypes = settings.ExcludedTypes == null ? null : string.Join(";", settings.ExcludedTypes);
                 telemetryProcessorChainBuilder.UseSampling(settings.Percentage.Value, excludedTypes);
                 // Build replaces the sink's processor chain, so it must run after every Use call.
                 telemetryProcessorChainBuilder.Build();

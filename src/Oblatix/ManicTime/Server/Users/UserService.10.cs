@@ -94,7 +94,7 @@ namespace Oblatix.ManicTime.Server.Users
             using (Profiler.Task("UserService.UpdateNamesFromActiveDirectory"))
             {
                 foreach (var user in users)
-                    await UpdateUserDetailsFromActiveDirectoryAsync(user, cancellationToken).ConfigureAwait(false);
+                    await UpdateNameFromActiveDirectory(user, cancellationToken).ConfigureAwait(false);
             }
         }
     }

@@ -1,11 +1,8 @@
 using Autofac.Features.OwnedInstances;
 using Oblatix.ManicTime.Server.Authentication;
-using Oblatix.ManicTime.Server.Licenses;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
 using Oblatix.ManicTime.Server.Settings;
-using Oblatix.ManicTime.Server.Token;
 using Oblatix.ManicTime.Server.Users;
-using Oblatix.ManicTime.Server.UsersStorage;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Profiling;
@@ -35,7 +32,7 @@ namespace Oblatix.ManicTime.Server.Users
 					throw new NotFoundException( $"User with id {userId} could not be found." );
 				}
 				user = user.UserType switch {
-					nameof(AuthenticationMethods.ManicTime) => user.Update( email, user.Name, email ),
+					nameof(AuthenticationMethods.ManicTime) => user.Update( email, user.DisplayName, email ),
 					nameof(AuthenticationMethods.Windows) => user.Update( user.Username, user.DisplayName, user.UserKey, email ),
 					_ => throw new UserNotFoundException()
 				};
@@ -59,7 +56,7 @@ namespace Oblatix.ManicTime.Server.Users
 
 			bool isUserCountBelowLicenseLimit = await IsUserCountBelowLicenseLimitAsync( cancellationToken ).ConfigureAwait( false );
 			var usersOperationBuilder = new UsersAllowedOperationsBuilder( new UserAllowedOperationsBuilder( authenticationType, currentUserId, isUserCountBelowLicenseLimit ) );
-			return usersOperationBuilder.GetAllowedOperations( user ).Contains( serverUserOperation );
+			return usersOperationBuilder.GetFor( user ).Contains( serverUserOperation );
 		}
 
 		public async Task<ServerUser> CreateUserAsync(

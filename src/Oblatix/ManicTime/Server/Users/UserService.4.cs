@@ -3,19 +3,13 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Autofac;
-using Oblatix.ManicTime.Server.Filtering;
-using Oblatix.ManicTime.Server.Identity.ManicTime;
-using Oblatix.ManicTime.Server.Reporting.ReportQueries.Work.PersonalReports;
 using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Server.Timelines;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Async;
-using Oblatix.ManicTime.Shared.Authentication;
 using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.Multitenancy;
 using Oblatix.ManicTime.Shared.Profiling;
-using Oblatix.ManicTime.Shared.Serialization;
 using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server.Users
@@ -37,7 +31,7 @@ namespace Oblatix.ManicTime.Server.Users
                     // record is what gets passed on. If clearing fails, a later call sees Deleted
                     // and skips cleanup.
                     serverUser = await _userDatabase.SaveAsync(serverUser.Delete(), cancellationToken).ConfigureAwait(false);
-                    await RemoveAllUserReferencesAsync(serverUser, cancellationToken).ConfigureAwait(false);
+                    await RemoveAllUserReferences(serverUser, cancellationToken).ConfigureAwait(false);
                 }
             }
         }

@@ -1,6 +1,5 @@
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Users;
-using Oblatix.ManicTime.Shared.Users.Organizations;
 using Oblatix.ManicTime.Shared.Users.Db;
 using System;
 using System.Collections.Generic;
@@ -8,7 +7,6 @@ using System.Linq;
 using System.Threading;
 using IDisposable = System.IDisposable;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Server.License;
 
 namespace Oblatix.ManicTime.Server.Users
 {
@@ -57,7 +55,7 @@ namespace Oblatix.ManicTime.Server.Users
 						if (serverUser.Username != (userSource.Username ?? ""))
 						{
 							// Usernames can change, so the stored one is updated.
-							serverUser = await _userDatabase.SaveAsync(serverUser.Update(username: userSource.Username ?? "", newName: serverUser.Name, newUserKey: serverUser.UserKey), cancellationToken).ConfigureAwait(false);
+							serverUser = await _userDatabase.SaveAsync(serverUser.Update(username: userSource.Username ?? "", newName: serverUser.DisplayName, newUserKey: serverUser.UserKey), cancellationToken).ConfigureAwait(false);
 						}
 
 						return new GetOrCreateUserResult(serverUser, userWasCreated: false);
@@ -87,9 +85,9 @@ namespace Oblatix.ManicTime.Server.Users
 
 		private async Task<bool> IsUserCountBelowLicenseLimitAsync(CancellationToken cancellationToken)
 		{
-			var license = _licenseReader.Read();
+			var license = _licenseReader.GetStatus();
 			var userCount = (await _userDatabase.GetAsync(UserDatabaseQuery.All with { IncludeArchived = false }, cancellationToken).ConfigureAwait(false)).Length;
-			var userCountLimit = license?.Settings.UserCountLimit ?? 1;
+			var userCountLimit = license?.CurrentLicenseData.Limit ?? 1;
 
 			return userCount < userCountLimit;
 		}

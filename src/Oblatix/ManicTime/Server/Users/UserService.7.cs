@@ -3,16 +3,8 @@ using Oblatix.ManicTime.Shared.TimeProviders;
 using Oblatix.ManicTime.Shared.Users;
 using Oblatix.ManicTime.Server.Extensions;
 using Oblatix.ManicTime.Server.Settings;
-using Oblatix.ManicTime.Server.Users.Data;
-using Oblatix.ManicTime.Server.XmlPasswords;
 using System.Security.Cryptography;
-using Product = Oblatix.ManicTime.Shared.Product;
-using Oblatix.ManicTime.Server.Sets;
-using Oblatix.ManicTime.Server.V3;
 using Oblatix.ManicTime.Server.Teams;
-using Oblatix.ManicTime.Server.Users.Notifications;
-using Oblatix.ManicTime.Server.Resources.V3;
-using Oblatix.ManicTime.Server.Authorization;
 
 namespace Oblatix.ManicTime.Server.Users
 {
@@ -27,7 +19,7 @@ namespace Oblatix.ManicTime.Server.Users
             
             foreach (var user in users.Where(a => a.Deleted))
             {
-                await RemoveAllUserReferencesAsync(user, cancellationToken).ConfigureAwait(false);
+                await RemoveAllUserReferences(user, cancellationToken).ConfigureAwait(false);
             }
         }
         

@@ -7,7 +7,6 @@ using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
 using Oblatix.ManicTime.Shared.Users;
-using Oblatix.ManicTime.Shared.Utils;
 using System;
 using System.Data;
 using System.Linq;
@@ -32,7 +31,7 @@ namespace Oblatix.ManicTime.Server.Users
                 {
                     // Only the steps inside this scope run under the deleted user's context; team,
                     // settings and assignment cleanup below run outside it.
-                    await DeleteUserTimelinesAsync(user.UserId, cancellationToken).ConfigureAwait(false);
+                    await DeleteTimelines(user.UserId, cancellationToken).ConfigureAwait(false);
 
                     // Delete all user's server role assignments
                     await _serverRoleDatabase.RemoveUserFromAllServerRolesAsync(user.UserId, cancellationToken);
@@ -95,7 +94,7 @@ namespace Oblatix.ManicTime.Server.Users
                 }
     
                 // Delete all custom working hour settings specific for the deleted user
-                await DeleteCustomWorkTimeSettingsAsync(user.UserId, cancellationToken).ConfigureAwait(false);
+                await DeleteCustomSettings(user.UserId, cancellationToken).ConfigureAwait(false);
 
                 // Delete the user's screenshots
                 await _screenshotsDiagnosticsService.DeleteScreenshotsForUserAsync(user.UserId.ToString(), cancellationToken).ConfigureAwait(false);

@@ -5,12 +5,9 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Server.Mvc;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Logging;
-using Oblatix.ManicTime.Shared.OpenLicenses;
 using Oblatix.ManicTime.Shared.Profiling;
-using Oblatix.ManicTime.Shared.TimeIntervals;
 using Oblatix.ManicTime.Shared.Users;
 using Mjml.Net;
 
@@ -126,7 +123,7 @@ namespace Oblatix.ManicTime.Server.Users
                     var windowsUser = _globalAppSettings.GetSnapshot().AuthenticationType() == "Windows" ? _windowsUserFinder.Find(duplicates[0].Username) : null;
 
                     var activeUser = windowsUser != null
-                        ? duplicates.SingleOrDefault(r => string.Equals(r.ManicTimeAccountSid, windowsUser.UserSid, StringComparison.OrdinalIgnoreCase))
+                        ? duplicates.SingleOrDefault(r => string.Equals(r.ManicTimeAccountSid, windowsUser.UserKey, StringComparison.OrdinalIgnoreCase))
                         : duplicates[0];
 
                     activeUser ??= duplicates[0];

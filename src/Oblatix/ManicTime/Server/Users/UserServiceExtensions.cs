@@ -14,7 +14,7 @@ namespace Oblatix.ManicTime.Server.Users
         /// </summary>
         public static async Task<IReadOnlySet<ServerUserOperation>> GetAllowedOperationsAsync(this IUserService userService, ServerUser user, int currentUserId,  CancellationToken cancellationToken = default)
         {
-            var allowedUserDictionary = await userService.GetAllowedOperationsAsync(new[] { user }, currentUserId, cancellationToken).ConfigureAwait(false);
+            var allowedUserDictionary = await userService.GetAllowedOperationsAsync(currentUserId, new[] { user }, cancellationToken).ConfigureAwait(false);
             return allowedUserDictionary.Single().Value;
         }
     }

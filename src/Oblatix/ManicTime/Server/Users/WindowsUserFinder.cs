@@ -91,6 +91,24 @@ namespace Oblatix.ManicTime.Server.Users
             }, cancellationToken);
         }
 
+        /// <summary>
+        /// Lists the users of the machine's domain with their login names (<c>DOMAIN\Username</c>).
+        /// </summary>
+        [SupportedOSPlatform("windows")]
+        public Task<IEnumerable<WindowsUserInfo>> GetUsersAsync(CancellationToken cancellationToken)
+        {
+            return Task.Run(() =>
+            {
+                var domain = SharedWindowsHelper.GetMachineNetBiosDomain();
+                using var context = new PrincipalContext(ContextType.Domain);
+                using var searcher = new PrincipalSearcher(new UserPrincipal(context));
+                return searcher.FindAll().OfType<UserPrincipal>()
+                    .Select(a => new WindowsUserInfo(domain + @"\" + a.SamAccountName, a.EmailAddress, a.GivenName, a.Surname))
+                    .ToArray()
+                    .AsEnumerable();
+            }, cancellationToken);
+        }
+
         [SupportedOSPlatform("windows")]
         private UserDetails? GetUserDetails(string securityIdentifier, ContextType contextType)
         {

@@ -30,7 +30,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Screenshot
         [HttpGet]
         public ScreenshotsSettingsViewModel GetScreenshotsSettings(CancellationToken cancellationToken)
         {
-            var settingsSnapshot = _globalAppSettings.Snapshot();
+            var settingsSnapshot = _globalAppSettings.GetSnapshot();
             _authorizationTokenAccessor.Token.AssertAuthorized(Operation.EditScreenshotsSettings);
             var screenshotsSettings = settingsSnapshot.GetScreenshotsSettings();
 

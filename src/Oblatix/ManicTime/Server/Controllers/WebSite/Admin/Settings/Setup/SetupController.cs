@@ -45,7 +45,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup {
         {
             _authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
 
-            var settings = _globalAppSettings.Snapshot();
+            var settings = _globalAppSettings.GetSnapshot();
             var fileContent = settings.GetDeploymentContent();
             DeploymentFileHelper.ProcessPassword(fileContent, true);
             return fileContent;
@@ -67,7 +67,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup {
                     return ClientValidStatus.Invalid;
                 }
 
-                var settings = _globalAppSettings.Snapshot();
+                var settings = _globalAppSettings.GetSnapshot();
                 if (settings.AuthenticationType() == "ManicTime")
                 {
                     var allUsers = await _userDatabase.GetAsync(
@@ -90,7 +90,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup {
 
                     if (!updateClientPassword)
                     {
-                        var deploymentContent = _globalAppSettings.Snapshot().GetDeploymentContent();
+                        var deploymentContent = _globalAppSettings.GetSnapshot().GetDeploymentContent();
                         DeploymentFileHelper.ProcessPassword(deploymentContent, false);
                         var server = deploymentContent?.Server;
                         clientPassword = server?.Password;
@@ -131,7 +131,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup {
             Response.ContentType = MediaTypes.ApplicationJson;
             Response.Headers.Append("Content-Disposition", "attachment; filename=ManicTimeTrackerSettings.json");
 
-            var content = _globalAppSettings.Snapshot().GetDeploymentContent() ?? new DeploymentFileDto();
+            var content = _globalAppSettings.GetSnapshot().GetDeploymentContent() ?? new DeploymentFileDto();
             var clientSettingsServerDto = content.Server ??= new ClientSettingsServerDto();
             clientSettingsServerDto.Url ??= $"{Request.Scheme}://{Request.Host}";
 

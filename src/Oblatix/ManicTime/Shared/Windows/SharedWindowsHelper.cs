@@ -1,0 +1,6 @@
+namespace Oblatix.ManicTime.Shared.Windows;
+
+public static class SharedWindowsHelper
+{
+    public static string GetMachineNetBiosDomain() => Environment.UserDomainName;
+}
