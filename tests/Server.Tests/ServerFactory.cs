@@ -43,12 +43,18 @@ public sealed class ServerFactory(string? dataDir = null, params (string Key, st
     /// </summary>
     public async Task<HttpClient> OtherUserClientAsync(string username = "bob@example.com")
     {
-        (await AdminClient().PostAsync("ui-api/license", Json("""{"licenseType":"trial"}"""))).EnsureSuccessStatusCode();
+        await SaveTrialAsync();
         var users = Get<UserService>();
         await users.CreateUserAsync(users.CreateUserSource(username, "Bob", lockSecret: "lock"), default);
         await users.UnlockUserAsync(users.CreateUserSource(username, password: "pw", token: "t", cookieSecret: "c", lockSecret: "lock"), default);
         return Client(username, "pw");
     }
+
+    /// <summary>
+    /// Signs the admin in (creating it) and saves the trial licence, whose user limit is 5.
+    /// </summary>
+    public async Task SaveTrialAsync() =>
+        (await AdminClient().PostAsync("ui-api/license", Json("""{"licenseType":"trial"}"""))).EnsureSuccessStatusCode();
 
     public async Task<ServerUser> UserAsync(string username) =>
         (await Get<IUserDatabase>().GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey("ManicTime", username.ToLowerInvariant()), default)).Single();

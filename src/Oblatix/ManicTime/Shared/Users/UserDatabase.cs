@@ -80,8 +80,11 @@ public class UserDatabase(IGlobalAppSettingsSnapshot settings) : IUserDatabase
     {
         if (user.UserId == 0)
             user.UserId = NextId(users);
-        users.RemoveAll(a => a.UserId == user.UserId);
-        users.Add(user);
+        var index = users.FindIndex(a => a.UserId == user.UserId);
+        if (index < 0)
+            users.Add(user);
+        else
+            users[index] = user;
         return user;
     }));
 
