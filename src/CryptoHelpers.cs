@@ -202,7 +202,7 @@ internal static class CryptoHelpers
             {
                 sb.Append("\r\n      ");
             }
-            sb.Append(inarray[index].ToString("d3", CultureInfo.InvariantCulture));
+            sb.Append(inarray[index].ToString("X2", CultureInfo.InvariantCulture));
             ++index;
         }
 
@@ -640,7 +640,7 @@ internal static class CryptoHelpers
         {
             hash = ((hash << 5) + hash) ^ i;
         }
-        hash = hash % 10;
+        hash = hash & 0xFFFF;
         return (ushort)hash;
     }
 

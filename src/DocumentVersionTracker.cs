@@ -34,7 +34,7 @@ internal class DocumentVersionTracker
         {
             var lastUpdate = (await
                 _documentDatabase.GetMetadataAsync("MlModel", DocumentQuery.All, CancellationToken.None).ToArrayAsync().ConfigureAwait(false)
-                ).MinBy(a => a.UpdatedUtcTime);
+                ).MaxBy(a => a.UpdatedUtcTime);
 
             var lastUpdateOrDefault = lastUpdate?.UpdatedUtcTime;
             // Only the calendar day of the timestamp is used, so updates on the same day yield the

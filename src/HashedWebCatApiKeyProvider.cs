@@ -21,15 +21,15 @@ internal class HashedWebCatApiKeyProvider : IWebCatApiKeyProvider
     public async Task<string?> GetApiKeyAsync()
     {
         var licenseInfo = _licenseStatusProvider.GetStatus();
-        if (licenseInfo == null || licenseInfo.Status.IsExpired)
+        if (licenseInfo == null || licenseInfo.CurrentLicenseData.IsActive)
             return null;
 
         // A licence with the default type has no key to hash, so the model-data version is used
         // instead.
-        if (licenseInfo.License.Type == default)
+        if (licenseInfo.SavedLicense.Kind == default)
             return await _documentVersionTracker.GetVersionAsync();
 
         // Base64 of the 16-byte MD5 digest of the UTF-8 licence key, giving a 24-character string.
-        return Convert.ToBase64String(_md5.ComputeHash(Encoding.UTF8.GetBytes(licenseInfo.License.Key)));
+        return Convert.ToBase64String(_md5.ComputeHash(Encoding.UTF8.GetBytes(licenseInfo.SavedLicense.Second)));
     }
 }

@@ -12,18 +12,19 @@ internal static class HexDecoder
             return null;
         }
 
-        var bytes = new byte[hex.Length];
+        var bytes = new byte[hex.Length / 2];
 
-        // Steps by two, so only even positions are written and odd positions stay zero.
-        for (var i = 0; i < bytes.Length; i += 2)
+        // Each byte is read from two characters, high digit first; a last unpaired character is
+        // ignored.
+        for (var i = 0; i < bytes.Length; i++)
         {
-            bytes[i] = GetByte(hex[i]);
+            bytes[i] = (byte)(GetByte(hex[2 * i]) << 4 | GetByte(hex[2 * i + 1]));
         }
 
         return bytes;
     }
 
-    private static readonly Dictionary<char, byte> HexMap = Enumerable.Range(0, 24).Select(c => new { Char = (char)c, Value = (byte)c }).ToDictionary(o => o.Char, o => o.Value);
+    private static readonly Dictionary<char, byte> HexMap = "0123456789ABCDEF".Select((c, i) => new { Char = c, Value = (byte)i }).ToDictionary(o => o.Char, o => o.Value);
 
     private static byte GetByte(char c)
     {

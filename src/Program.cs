@@ -13,6 +13,8 @@ using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
 using Oblatix.ManicTime.Server.Notifications;
 using Oblatix.ManicTime.Server.Plugins.TagCombinationsStore;
+using Oblatix.ManicTime.Server.PrimaryTeams;
+using Oblatix.ManicTime.Server.ProductivityAndCategories.AutomaticCategoryAssignment.WebCat.ApiKeyProvider;
 using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
 using Oblatix.ManicTime.Server.ServerTagging;
@@ -22,6 +24,7 @@ using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Server.Users.Filtering;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.AsyncHelpers;
+using Oblatix.ManicTime.Shared.DocumentDb;
 using Oblatix.ManicTime.Shared.Mediator;
 using Oblatix.ManicTime.Shared.Multitenancy;
 using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
@@ -41,6 +44,7 @@ builder.Host.ConfigureContainer<ContainerBuilder>(containerBuilder =>
     containerBuilder.RegisterModule<ServiceRegistrationModule>();
     containerBuilder.RegisterModule<MyTimelinesModule>();
     containerBuilder.RegisterModule<ManicTimeAuthenticationModule>();
+    containerBuilder.RegisterPrimaryTeams();
     containerBuilder.RegisterActiveDirectory();
 
     containerBuilder.RegisterInstance(TimeProvider.System);
@@ -74,6 +78,11 @@ builder.Host.ConfigureContainer<ContainerBuilder>(containerBuilder =>
     containerBuilder.RegisterType<TagImportService>().SingleInstance();
     containerBuilder.RegisterType<ManicTimeXmlRepository>().SingleInstance();
     containerBuilder.RegisterType<RequestTypeCache>().SingleInstance();
+    containerBuilder.RegisterType<PrimaryTeamsStartupService>().As<IStartupService>().SingleInstance();
+    containerBuilder.RegisterType<DocumentDatabase>().SingleInstance();
+    containerBuilder.RegisterType<DocumentVersionTracker>().SingleInstance();
+    containerBuilder.RegisterType<CloudWebCatApiKeyProvider>().AsSelf().As<IWebCatApiKeyProvider>().SingleInstance();
+    containerBuilder.RegisterType<HashedWebCatApiKeyProvider>().AsSelf().As<IWebCatApiKeyProvider>().SingleInstance();
 
     containerBuilder.RegisterBuildCallback(scope => ((LateBoundContainer)(object)container).Container = (IContainer)scope);
 });
