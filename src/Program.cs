@@ -94,8 +94,8 @@ builder.Services.AddControllers().AddNewtonsoftJson();
 builder.Services.AddApplicationInsightsTelemetry();
 builder.Services.AddDataProtectionWithContainer(container);
 builder.Services
-    .AddAuthentication(ManicTimeAuthenticationHandler.SchemeName)
-    .AddScheme<AuthenticationSchemeOptions, ManicTimeAuthenticationHandler>(ManicTimeAuthenticationHandler.SchemeName, null);
+    .AddAuthentication(BasicAuthenticationHandler.SchemeName)
+    .AddScheme<AuthenticationSchemeOptions, BasicAuthenticationHandler>(BasicAuthenticationHandler.SchemeName, null);
 builder.Services.AddAuthorization();
 builder.Services.AddHostedService<StartupServicesHost>();
 

@@ -9,7 +9,7 @@ namespace Oblatix.ManicTime.Shared.Users;
 /// </summary>
 public static class TripleDesCipher
 {
-    private static readonly byte[] Key = SHA256.HashData("Oblatix.ManicTime.Server.Users"u8)[..24];
+    private static readonly byte[] Key = SHA256.HashData("user secrets"u8)[..24];
 
     public static string Encrypt(string text)
     {

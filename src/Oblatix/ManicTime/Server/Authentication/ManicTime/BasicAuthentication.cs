@@ -31,7 +31,7 @@ public class ManicTimeAuthenticationModule : Module
 /// UserService.GetOrCreateAsync first, so the first sign-in creates the first user. Locked,
 /// archived and deleted users are refused.
 /// </summary>
-public class ManicTimeAuthenticationHandler(
+public class BasicAuthenticationHandler(
     IOptionsMonitor<AuthenticationSchemeOptions> options,
     ILoggerFactory logger,
     UrlEncoder encoder,
