@@ -1,5 +1,4 @@
-using System.Security.Cryptography;
-using System.Text;
+using Oblatix.ManicTime.Server.Licensing;
 using Oblatix.ManicTime.Server.ProductivityAndCategories.AutomaticCategoryAssignment.WebCat.ApiKeyProvider;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -10,7 +9,6 @@ internal class HashedWebCatApiKeyProvider : IWebCatApiKeyProvider
 {
     private readonly LicenseStatusProvider  _licenseStatusProvider;
     private readonly DocumentVersionTracker _documentVersionTracker;
-    private readonly HashAlgorithm          _md5 = MD5.Create();
 
     public HashedWebCatApiKeyProvider(IServiceProvider services)
     {
@@ -30,6 +28,6 @@ internal class HashedWebCatApiKeyProvider : IWebCatApiKeyProvider
             return await _documentVersionTracker.GetVersionAsync();
 
         // Base64 of the 16-byte MD5 digest of the UTF-8 licence key, giving a 24-character string.
-        return Convert.ToBase64String(_md5.ComputeHash(Encoding.UTF8.GetBytes(licenseInfo.SavedLicense.Second)));
+        return LicenseKeyHashGenerator.GenerateHash(licenseInfo.SavedLicense.Second);
     }
 }

@@ -11,6 +11,7 @@ using Oblatix.ManicTime.Server.ServerTagging;
 using Oblatix.ManicTime.Server.Ui;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.Users;
 
 namespace Server.Tests;
 
@@ -105,6 +106,17 @@ public class HttpJobsTests
         using var server = new ServerFactory();
         var file = JObject.Parse(await (await server.AdminClient().PostAsync("ui-api/setup", null)).Content.ReadAsStringAsync());
         Assert.Equal("http://localhost", (string?)file["server"]!["url"]);
+    }
+
+    [Fact]
+    public async Task SignIn_CreatesOnlyTheFirstUser_AndAFailedUnknownNameAddsNone()
+    {
+        using var server = new ServerFactory();
+        var admin = server.AdminClient();
+        (await admin.GetAsync("ui-api/license")).EnsureSuccessStatusCode();
+        Assert.Equal(HttpStatusCode.Unauthorized, (await server.Client("other@example.com", "admin").GetAsync("ui-api/license")).StatusCode);
+        Assert.Single(await server.Get<IUserDatabase>().GetAllUsersAsync(default));
+        Assert.Equal("\"Invalid\"", await admin.GetStringAsync("ui-api/setup/checkUser?clientUsername=other@example.com"));
     }
 
     [Fact]

@@ -61,6 +61,16 @@ public class UserServiceTests
     }
 
     [Fact]
+    public async Task CreateUser_ForAnAddressThatHasAUser_FailsAndThatUserStillSignsIn()
+    {
+        using var server = new ServerFactory();
+        var bob = await server.OtherUserClientAsync();
+        var users = server.Get<UserService>();
+        await Assert.ThrowsAsync<InvalidOperationException>(() => InviteAsync(users, "BOB@example.com"));
+        (await bob.GetAsync("ui-api/license")).EnsureSuccessStatusCode();
+    }
+
+    [Fact]
     public async Task CreateUser_ArchivesOnceTheTrialLimitIsReached()
     {
         using var server = new ServerFactory();
@@ -328,7 +338,7 @@ public class UserServiceTests
         var users = server.Get<UserService>();
         var database = server.Get<IUserDatabase>();
         await InviteAsync(users, "Gus@example.com");
-        await InviteAsync(users, "gus@example.com");
+        await database.RenameAsync((await InviteAsync(users, "gus.2@example.com")).UserId, "gus@example.com");
         await InviteAsync(users, "hal@example.com");
 
         await ((IUserService)users).RenameDuplicateUsernames(default);
@@ -337,8 +347,8 @@ public class UserServiceTests
         WriteDirectory(server, Alice);
         await SetGlobalAsync(server, "authenticationType", "Windows");
         var first = await InviteAsync(users, "alice@example.com");
-        var linked = await InviteAsync(users, "Alice@example.com");
-        linked.ManicTimeAccountSid = Alice.Sid;
+        var linked = await InviteAsync(users, "alice.2@example.com");
+        (linked.Username, linked.ManicTimeAccountSid) = ("Alice@example.com", Alice.Sid);
         await database.SaveAsync(linked, default);
         await ((IUserService)users).RenameDuplicateUsernames(default);
         Assert.Equal(("alice@example.com_old", "Alice@example.com"), ((await database.GetUsersAsync(default, [first.UserId])).Single().Username, (await database.GetUsersAsync(default, [linked.UserId])).Single().Username));

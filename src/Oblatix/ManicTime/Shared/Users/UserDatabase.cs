@@ -14,6 +14,7 @@ public interface IUserDatabase
 
     /// <summary>
     /// A user with UserId 0 is added under a new id; any other replaces the record with its id.
+    /// Throws when another user holds the same type and key.
     /// </summary>
     Task<ServerUser> SaveAsync(ServerUser user, CancellationToken cancellationToken);
 
@@ -78,6 +79,8 @@ public class UserDatabase(IGlobalAppSettingsSnapshot settings) : IUserDatabase
 
     public Task<ServerUser> SaveAsync(ServerUser user, CancellationToken cancellationToken) => Task.FromResult(_users.Update(users =>
     {
+        if (users.Any(a => a.UserId != user.UserId && a.UserType == user.UserType && a.UserKey == user.UserKey))
+            throw new InvalidOperationException($"Another user has the user type {user.UserType} and key {user.UserKey}.");
         if (user.UserId == 0)
             user.UserId = NextId(users);
         var index = users.FindIndex(a => a.UserId == user.UserId);

@@ -27,9 +27,9 @@ public class ManicTimeAuthenticationModule : Module
 }
 
 /// <summary>
-/// HTTP Basic sign-in of user-and-password users. An unknown user name goes through
-/// UserService.GetOrCreateAsync first, so the first sign-in creates the first user. Locked,
-/// archived and deleted users are refused.
+/// HTTP Basic sign-in of user-and-password users. While the user database holds no user, the
+/// sign-in goes through UserService.GetOrCreateAsync, so the first sign-in creates the first user;
+/// any other unknown name is refused. Locked, archived and deleted users are refused.
 /// </summary>
 public class BasicAuthenticationHandler(
     IOptionsMonitor<AuthenticationSchemeOptions> options,
@@ -63,7 +63,7 @@ public class BasicAuthenticationHandler(
 
         var userSource = userService.CreateUserSource(credentials[0]);
         var user = (await userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(userSource.UserType, userSource.UserKey), Context.RequestAborted)).SingleOrDefault()
-            ?? (await userService.GetOrCreateAsync(userSource, Context.RequestAborted)).ServerUser;
+            ?? ((await userDatabase.GetAllUsersAsync(Context.RequestAborted)).Length == 0 ? (await userService.GetOrCreateAsync(userSource, Context.RequestAborted)).ServerUser : null);
         if (user == null || user.LockSecret != null || user.Archived || user.Deleted || !passwordHasher.VerifyPassword(user.Password, credentials[1]))
             return AuthenticateResult.Fail("Invalid user name or password");
 
