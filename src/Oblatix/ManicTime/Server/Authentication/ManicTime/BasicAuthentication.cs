@@ -62,8 +62,9 @@ public class BasicAuthenticationHandler(
             return AuthenticateResult.Fail("Invalid authorization header");
 
         var userSource = userService.CreateUserSource(credentials[0]);
-        var user = (await userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(userSource.UserType, userSource.UserKey), Context.RequestAborted)).SingleOrDefault()
-            ?? ((await userDatabase.GetAllUsersAsync(Context.RequestAborted)).Length == 0 ? (await userService.GetOrCreateAsync(userSource, Context.RequestAborted)).ServerUser : null);
+        var user = (await userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(userSource.UserType, userSource.UserKey), Context.RequestAborted)).SingleOrDefault();
+        if (user == null && (await userDatabase.GetAllUsersAsync(Context.RequestAborted)).Length == 0)
+            user = (await userService.GetOrCreateAsync(userSource, Context.RequestAborted)).ServerUser;
         if (user == null || user.LockSecret != null || user.Archived || user.Deleted || !passwordHasher.VerifyPassword(user.Password, credentials[1]))
             return AuthenticateResult.Fail("Invalid user name or password");
 
