@@ -98,6 +98,10 @@ public class HttpJobsTests
         Assert.Contains("ManicTimeTrackerSettings.json", download.Content.Headers.ContentDisposition?.ToString() ?? download.Headers.GetValues("Content-Disposition").Single());
         var file = JObject.Parse(await download.Content.ReadAsStringAsync());
         Assert.Equal(("https://time.example.com", "forbid"), ((string?)file["server"]!["url"], (string?)file["_override"]));
+
+        var other = await server.OtherUserClientAsync();
+        Assert.False((await other.PostAsync("ui-api/setup", null)).IsSuccessStatusCode);
+        Assert.False((await other.GetAsync("ui-api/setup/checkUser?clientUsername=admin@example.com")).IsSuccessStatusCode);
     }
 
     [Fact]

@@ -363,9 +363,13 @@ public class UserServiceTests
         var users = server.Get<UserService>();
         var hal = await InviteAsync(users, "hal@example.com");
         var alice = (await users.GetOrCreateUserAsync(server.Get<IWindowsUserFinder>().Find("alice")!, default)).ServerUser!;
+        var namesake = await InviteAsync(users, "al@example.com");
+        await server.Get<IUserDatabase>().RenameAsync(namesake.UserId, @"domain\alice");
 
         await users.RenameDuplicateUsernamesAsync(default);
         Assert.Equal($"hal@example.com-{hal.UserId}", (await server.UserAsync("hal@example.com")).Username);
+        Assert.Equal(@"domain\alice", (await server.UserAsync("al@example.com")).Username);
+        Assert.Equal(DefaultUsers.DomainControlerId, (await users.GetAsync(server.Get<IWindowsUserFinder>().Find("alice")!))!.ModifiedBy);
         Assert.Equal(@"DOMAIN\alice", (await users.GetAsync(server.Get<IWindowsUserFinder>().Find("alice")!))!.Username);
         Assert.Equal(alice.UserId, (await users.GetAsync(server.Get<IWindowsUserFinder>().Find("alice")!))!.UserId);
     }

@@ -197,10 +197,11 @@ public partial class UserService(
             }
         }
 
-        // Names are lowercased before indexing, so ToDictionary throws ArgumentException if two
-        // users in the array differ only by case.
+        // Names are lowercased before indexing; of users whose names differ only by case, the
+        // first in the array is kept.
         Dictionary<string, ServerUser> IndexByUserName(ServerUser[] users) => users
             .SelectWithErrorHandling(x => (UserName: x.Username.ToLowerInvariant(), user: x))
+            .DistinctBy(t => t.UserName)
             .ToDictionary(t => t.UserName, t => t.user);
     }
 }

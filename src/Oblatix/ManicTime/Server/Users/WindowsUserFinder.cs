@@ -117,7 +117,7 @@ namespace Oblatix.ManicTime.Server.Users
             try
             {
                 using var context = new PrincipalContext(contextType);
-                var userPrincipal = UserPrincipal.FindByIdentity(context, securityIdentifier);
+                using var userPrincipal = UserPrincipal.FindByIdentity(context, securityIdentifier);
 
                 if (userPrincipal != null)
                 {

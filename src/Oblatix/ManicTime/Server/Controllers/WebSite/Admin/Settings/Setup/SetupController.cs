@@ -60,6 +60,8 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup {
             bool updateClientPassword,
             CancellationToken cancellationToken)
         {
+            _authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
+
             try
             {
                 if (string.IsNullOrEmpty(clientUsername))
@@ -128,6 +130,8 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup {
         [HttpPost]
         public object Post(CancellationToken cancellationToken)
         {
+            _authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
+
             Response.ContentType = MediaTypes.ApplicationJson;
             Response.Headers.Append("Content-Disposition", "attachment; filename=ManicTimeTrackerSettings.json");
 
