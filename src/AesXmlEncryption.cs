@@ -3,13 +3,15 @@
 using System;
 using System.IO;
 using System.Security.Cryptography;
+using System.Xml;
 using System.Xml.Linq;
 
 #endregion
 
 /// <summary>
-/// SetKey and SetIv must both be called before Encrypt or Decrypt, or they throw. The same key and
-/// IV are used for every file.
+/// SetKey and SetIv must both be called before Encrypt or Decrypt, or they throw. The same key is
+/// used for every file; each file gets its own random IV, and the set IV reads files written
+/// before that.
 /// </summary>
 internal static class AesXmlEncryption
 {
@@ -37,12 +39,15 @@ internal static class AesXmlEncryption
         }
 
         // Aes.Create uses CBC with PKCS7 padding by default, so the key length must be valid for
-        // AES (16, 24 or 32 bytes) and the IV must be 16 bytes.
+        // AES (16, 24 or 32 bytes). The file's own IV is written ahead of the ciphertext, so files
+        // that begin alike do not show it.
+        var fileIv = RandomNumberGenerator.GetBytes(16);
         using (var aes = Aes.Create())
-        using (var encryptor = aes.CreateEncryptor(key(), iv()))
+        using (var encryptor = aes.CreateEncryptor(key(), fileIv))
         using (var memoryStream = new MemoryStream())
         using (var cryptoStream = new CryptoStream(memoryStream, encryptor, CryptoStreamMode.Write))
         {
+            memoryStream.Write(fileIv);
             element.Save(cryptoStream);
             // Writes the final padded block. Without it the last partial block would be missing
             // from the output.
@@ -57,6 +62,20 @@ internal static class AesXmlEncryption
         if (key == null || iv == null)
         {
             throw new InvalidOperationException("Keys not set");
+        }
+
+        try
+        {
+            using (var aes = Aes.Create())
+            {
+                aes.Key = key();
+                return XElement.Load(new MemoryStream(aes.DecryptCbc(data.AsSpan(16), data.AsSpan(0, 16))));
+            }
+        }
+        catch (Exception exception) when (exception is CryptographicException || exception is XmlException)
+        {
+            // A file written before each file had its own IV does not begin with one: it is read
+            // with the set IV.
         }
 
         using (var aes = Aes.Create())

@@ -101,8 +101,8 @@ builder.Services.AddHostedService<StartupServicesHost>();
 
 var app = builder.Build();
 
-// The data-protection keys are stored AES-encrypted with the key and IV from this file, made of
-// random bytes on the first start.
+// The data-protection keys are stored AES-encrypted with the key from this file, made of random
+// bytes on the first start; its IV reads the files written before each file had its own.
 var dataDir = app.Services.GetRequiredService<GlobalAppSettings>().GetSnapshot().DataDir();
 var keyFile = Path.Combine(dataDir, "DataProtection.key");
 if (!File.Exists(keyFile))

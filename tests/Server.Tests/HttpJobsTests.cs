@@ -1,9 +1,11 @@
 using System.Net;
+using System.Security.Cryptography;
 using Microsoft.ApplicationInsights;
 using Microsoft.ApplicationInsights.Channel;
 using Microsoft.ApplicationInsights.DataContracts;
 using Microsoft.ApplicationInsights.Extensibility;
 using Microsoft.AspNetCore.DataProtection;
+using Microsoft.AspNetCore.DataProtection.KeyManagement;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
@@ -186,11 +188,25 @@ public class HttpJobsTests
         string protectedText;
         var dataDir = Directory.CreateTempSubdirectory("server-tests").FullName;
         using (var first = new ServerFactory(dataDir))
+        {
             protectedText = first.Get<IDataProtectionProvider>().CreateProtector("test").Protect("hello");
+            first.Get<IKeyManager>().CreateNewKey(DateTimeOffset.Now, DateTimeOffset.Now.AddDays(90));
+        }
 
         var keyFiles = Directory.GetFiles(Path.Combine(dataDir, "DataProtection"), "*.xml");
-        Assert.NotEmpty(keyFiles);
+        Assert.Equal(2, keyFiles.Length);
         Assert.All(keyFiles, file => Assert.NotEqual((byte)'<', File.ReadAllBytes(file)[0]));
+        // Both files begin with the same XML, yet their first blocks differ.
+        Assert.NotEqual(File.ReadAllBytes(keyFiles[0])[..16], File.ReadAllBytes(keyFiles[1])[..16]);
+
+        // A file written with the IV of the key file, as files were before each had its own, is still read.
+        var keyAndIv = File.ReadAllBytes(Path.Combine(dataDir, "DataProtection.key"));
+        using (var aes = Aes.Create())
+        {
+            aes.Key = keyAndIv[..32];
+            var data = File.ReadAllBytes(keyFiles[0]);
+            File.WriteAllBytes(keyFiles[0], aes.EncryptCbc(aes.DecryptCbc(data[16..], data[..16]), keyAndIv[32..48]));
+        }
 
         using var second = new ServerFactory(dataDir);
         Assert.Equal("hello", second.Get<IDataProtectionProvider>().CreateProtector("test").Unprotect(protectedText));
